@@ -68,8 +68,8 @@ namespace RalneTia
 		
 		public FMRadioDevice()
 		{
-			// The thread is created once, and a Thread can be started only once, so every later
-			// IsAlive check followed by Start throws after its first run has ended.
+			// A Thread starts only once, so StartReanimation makes a new reconnect thread for each
+			// drop-out; this one only answers IsAlive until then.
 			reanimateThread = new Thread(new ThreadStart(reanimateHandler));
 		}
 		public void ReInit()
@@ -90,7 +90,7 @@ namespace RalneTia
 			if (!GetRegisterReport(2, tmp, 0, tmp.Length))
 			{
 				// failed, 
-				if (!reanimateThread.IsAlive) reanimateThread.Start();
+				StartReanimation();
 			}
 
 			// A first register of 0xFFFF is taken as a hung device: reset it and let the reconnect
@@ -105,7 +105,7 @@ namespace RalneTia
 				GC.Collect();
 				ResetDevice();
 				radioData = null;
-				if (!reanimateThread.IsAlive) reanimateThread.Start();
+				StartReanimation();
 				// and try again
 				return;
 			}
@@ -320,6 +320,17 @@ namespace RalneTia
 			}
 		}
 		/// <summary>
+		/// starts a new reconnect thread unless one is running
+		/// </summary>
+		private void StartReanimation()
+		{
+			if (!reanimateThread.IsAlive)
+			{
+				reanimateThread = new Thread(new ThreadStart(reanimateHandler));
+				reanimateThread.Start();
+			}
+		}
+		/// <summary>
 		/// reanmination of the device, we use the same device again
 		/// </summary>
 		private void reanimateHandler()
@@ -372,7 +383,7 @@ namespace RalneTia
 					Logger.Debug("RDS", "(" + deviceNumber + ") Exception in RDS-Thread:\n" + ex.ToString());
 					if (ex is IOException)
 					{
-						if (!reanimateThread.IsAlive) reanimateThread.Start();
+						StartReanimation();
 						return;
 					}
 				}
@@ -1006,13 +1017,13 @@ namespace RalneTia
 			catch (Exception ex)
 			{
 				Logger.Debug("FM", "(" + deviceNumber + ") Exception on GetRegisterReport:\n" + ex.ToString());
-				// An IOException here is taken as the stick dropping out and starts the reconnect
-				// thread once.
+				// An IOException here is taken as the stick dropping out and starts a reconnect
+				// thread unless one is running.
 				if (ex is IOException)
 				{
 					try
 					{
-						if (!reanimateThread.IsAlive) reanimateThread.Start();
+						StartReanimation();
 					}
 					catch (Exception ex2)
 					{
@@ -1175,7 +1186,7 @@ namespace RalneTia
 				Logger.Debug("FM", "(" + deviceNumber + ") Exception of SetRegisterReport:\n" + ex.ToString());
 				if (ex is IOException)
 				{
-					if (!reanimateThread.IsAlive) reanimateThread.Start();
+					StartReanimation();
 				}
 			}
 			return retVal;
@@ -1547,7 +1558,7 @@ namespace RalneTia
 				Logger.Debug("FM", "(" + deviceNumber + ") Exception on SetScratchReport:\n" + ex.ToString());
 				if (ex is IOException)
 				{
-					if (!reanimateThread.IsAlive) reanimateThread.Start();
+					StartReanimation();
 				}
 			}
 		

@@ -454,8 +454,8 @@ namespace RalneTia
 							if(pi!=0 && stationList.ContainsKey(pi))
 							{			
 								int strength = 0;
-								// This local hides the static "frequency", so the chosen AF is not
-								// stored as the selected frequency.
+								// This local hides the static "frequency"; the chosen AF is stored
+								// there when playback switches.
 								double frequency = 0;
 								FMRadioDevice fmrd=null;
 								foreach(FMRadioDevice rad in stationList[pi].Keys)
@@ -473,7 +473,7 @@ namespace RalneTia
 								}
 								if(fmrd != currentDevice)
 								{
-									Logger.Debug("AF", "Found new station according to PI, old: ("+currentDevice.DeviceNumber+")"+freq+", new: ("+fmrd.DeviceNumber+")"+freq);
+									Logger.Debug("AF", "Found new station according to PI, old: ("+currentDevice.DeviceNumber+")"+freq+", new: ("+fmrd.DeviceNumber+")"+frequency);
 									// Tune the new device before unmuting it, and mute the old one
 									// only after the new one plays, so there is no silent gap.
 									fmrd.Tune(frequency, true, false);
@@ -481,6 +481,7 @@ namespace RalneTia
 									fmrd.Tune(frequency, false, false);
 									currentDevice.Mute = true;
 									currentDevice = fmrd;
+									RalneTiaConnector.frequency = frequency;
 								}
 							}
 							else
@@ -598,11 +599,12 @@ namespace RalneTia
 				while(!initialized)
 					Thread.Sleep(1000);			
 
-				// The thread is aborted but afThread is not set to null, so after a Close the AF
-				// setter will not start it again.
+				// The thread is aborted and forgotten, so the AF setter starts it again on the next
+				// Open.
 				if(afThread !=null)
 				{
 					afThread.Abort();
+					afThread = null;
 				}
 
 				afList = new List<double>();
@@ -1005,14 +1007,14 @@ namespace RalneTia
 						// Reached end
 						missedSomething = true;
 					}
-					if(missedSomething)
+					// Only a scanned frequency has a device to switch to; otherwise what the seek
+					// found stays.
+					if(missedSomething && freqList.ContainsKey(sf))
 					{
 						Logger.Debug("Seek+", "("+currentDevice.DeviceNumber+") Radio missed some, switching");
 						Pause();
 						currentDevice.Mute = true;
 						byte strength = 0;
-						// This throws KeyNotFoundException when sf is the default 108 and was
-						// never scanned; the catch below logs it.
 						foreach( FMRadioDevice r2 in freqList[sf].Keys)					
 						{
 							if( freqList[sf][r2].Strength > strength)
@@ -1095,7 +1097,7 @@ namespace RalneTia
 						// Reached end
 						missedSomething = true;
 					}
-					if(missedSomething)
+					if(missedSomething && freqList.ContainsKey(sf))
 					{
 						Logger.Debug("Seek-", "("+currentDevice.DeviceNumber+") Radio missed some, switching");
 						Pause();
