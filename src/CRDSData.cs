@@ -78,9 +78,7 @@ namespace RalneTia
 				psSegments = 0;
 				rdsData.PSName = new string(psChars);
 				rdsData.PSValid = false;
-				for (int i = 0; i < textChars.Length; i++)
-					textChars[i] = ' ';
-				textLength = textChars.Length;
+				ClearText();
 				textAB = -1;
 				rdsData.RDSText = "";
 				rdsData.PTY = 0;
@@ -141,9 +139,7 @@ namespace RalneTia
 					if (ab != textAB)
 					{
 						// a new text begins
-						for (int i = 0; i < textChars.Length; i++)
-							textChars[i] = ' ';
-						textLength = textChars.Length;
+						ClearText();
 						textAB = ab;
 					}
 					int segment = blockB & 0x0F;
@@ -154,6 +150,13 @@ namespace RalneTia
 					rdsData.RDSText = new string(textChars, 0, textLength).Trim();
 				}
 			}
+		}
+
+		private void ClearText()
+		{
+			for (int i = 0; i < textChars.Length; i++)
+				textChars[i] = ' ';
+			textLength = textChars.Length;
 		}
 
 		/// <summary>
