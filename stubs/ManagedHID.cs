@@ -489,7 +489,7 @@ namespace ManagedHID
 		/// Writes an input report about every 88 ms, the RDS group rate: id 18, then registers 10
 		/// to 15. Bit 15 of register 10 says that registers 12 to 15 hold a new group.
 		/// </summary>
-		private void SendReports()
+		private unsafe void SendReports()
 		{
 			byte[] report = new byte[13];
 			while (true)
@@ -514,10 +514,10 @@ namespace ManagedHID
 						registers[10] |= 0x8000;
 					}
 					report[0] = 18;
-					for (int i = 0; i < 6; i++)
+					fixed (byte* buffer = report)
 					{
-						report[1 + i * 2] = (byte) (registers[10 + i] >> 8);
-						report[2 + i * 2] = (byte) (registers[10 + i] & 0xFF);
+						for (int i = 0; i < 6; i++)
+							Put(buffer, 1 + i * 2, registers[10 + i]);
 					}
 					stream.Write(report, 0, report.Length);
 					stream.Flush();
