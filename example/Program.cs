@@ -56,7 +56,7 @@ class Program
 				radio.AutoFrequency, radio.Volume));
 		}
 		connector.Dispose();
-		// the connector's threads are foreground threads
+		// a reconnect thread of the connector's, while a stick is away, is a foreground thread
 		Environment.Exit(0);
 	}
 }

@@ -584,7 +584,8 @@ namespace RalneTia
 			catch (Exception ex)
 			{
 				Logger.Debug("FM", "(" + deviceNumber + ") Exception on OpenRadio:\n" + ex.ToString());
-				open = false;
+				// releases the HID handle and stops the RDS thread that the HID part has started
+				CloseRadio();
 			}
 			// if we reach this, something failed
 			Logger.Debug("FM", "(" + deviceNumber + ") OpenRadio returning failure");
@@ -863,7 +864,7 @@ namespace RalneTia
 							Logger.Debug("FM", "GetRegReport failed with " + err);
 							// probably the wrong (old) handle, try again
 
-							if ((err == -0x7FF8FFE1) || (err != -0x7FF8FB71) || (err == -0x7FF8F9AF))
+							if ((err == -0x7FF8FFE1) || (err == -0x7FF8FB71) || (err == -0x7FF8F9AF))
 							{
 								// try again
 								Logger.Debug("FM", "This handle is not yet good... trying another one");
@@ -936,10 +937,10 @@ namespace RalneTia
 				rdsStream.Close();
 				rdsStream = null;
 			}
-			// if we failed, let's try again
+			// if we failed, let's try once more
 			if (retryOnFail)
 			{
-				return OpenFMRadioData(retryOnFail);
+				return OpenFMRadioData(false);
 			}
 			else
 			{

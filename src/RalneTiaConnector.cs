@@ -84,8 +84,8 @@ namespace RalneTia
 		/// <summary>
 		/// Opens device numbers 1, 2, 3... until one fails, so devices must be numbered without
 		/// gaps. With more than one device every device gets a scanner thread and AF is on; with
-		/// one device AF is off. If an exception is thrown here, "initialized" stays false and
-		/// Open, Close and Frequency wait for ever.
+		/// one device AF is off. An exception here still sets "initialized", so Open, Close and
+		/// Frequency go on with the devices found so far.
 		/// </summary>
 		static private void initialize()
 		{
@@ -113,7 +113,8 @@ namespace RalneTia
 					foreach(FMRadioDevice r in radios)
 					{
 						frd=r;
-						new Thread(new ParameterizedThreadStart(BackgroundScanner)).Start(frd);
+						// a background thread, so the endless scan ends with the program
+						new Thread(new ParameterizedThreadStart(BackgroundScanner)) { IsBackground = true }.Start(frd);
 					}
 				}
 				else
@@ -132,6 +133,7 @@ namespace RalneTia
 			catch (Exception ex)
 			{
 				Logger.Debug("Startup", "Exception during startup:\n"+ex.ToString());
+				initialized = true;
 			}
 		}
 		
@@ -174,15 +176,18 @@ namespace RalneTia
 					else
 					{
 						Thread.Sleep(1000);
-						if(afList !=null && afList.Count > 0)
+						// A copy, as the playing device's scanner replaces the list and its decoder
+						// changes it meanwhile.
+						double[] afs = afList !=null ? afList.ToArray() : new double[0];
+						if(afs.Length > 0)
 						{
 							Logger.Debug("Scanner", "("+radio.DeviceNumber+") Someone else is playing, scanning his AF");
 							// Stop as soon as this device is unmuted, so it does not retune while
 							// it is playing.
-							for(int i = 0; i < afList.Count && radio.Mute; i++)
+							for(int i = 0; i < afs.Length && radio.Mute; i++)
 							{
-								Logger.Debug("Scanner", "("+radio.DeviceNumber+") AF-Scanning "+afList[i]);
-								radio.Tune(afList[i],false,false);
+								Logger.Debug("Scanner", "("+radio.DeviceNumber+") AF-Scanning "+afs[i]);
+								radio.Tune(afs[i],false,false);
 								if(radio.IsTuned)
 								{
 									Logger.Debug("Scanner", "("+radio.DeviceNumber+") Tuned, strength="+radio.RDSData.SignalStrength);
@@ -329,7 +334,8 @@ namespace RalneTia
 				}
 				if(radio.RDSData.PSValid && radio.RDSData.PIValid)
 				{
-					stationNames[radio.RDSData.PI] = radio.RDSData.PSName;
+					lock(stationNames)
+						stationNames[radio.RDSData.PI] = radio.RDSData.PSName;
 				}
 			}
 			catch(Exception ex)
@@ -458,6 +464,8 @@ namespace RalneTia
 								// there when playback switches.
 								double frequency = 0;
 								FMRadioDevice fmrd=null;
+								// the scanners add to the list meanwhile
+								lock(stationList)
 								foreach(FMRadioDevice rad in stationList[pi].Keys)
 								{
 									FMRadioDevice r = rad as FMRadioDevice;
@@ -492,6 +500,8 @@ namespace RalneTia
 
 									int strength = 0;
 									FMRadioDevice fmrd=null;
+									// the scanners add to the map meanwhile
+									lock(freqList)
 									foreach(FMRadioDevice rad in freqList[freq].Keys)
 									{
 										FMRadioDevice r = rad as FMRadioDevice;
@@ -543,7 +553,7 @@ namespace RalneTia
 					return;
 				}
 
-				// Busy-waits in 1 s steps; this never returns if discovery failed.
+				// Busy-waits in 1 s steps until discovery has ended.
 				while(!initialized)
 					Thread.Sleep(1000);
 
@@ -716,12 +726,15 @@ namespace RalneTia
 					{
 						// Keep the last valid PS per PI, so the name stays shown while the PS is
 						// being received again.
-						if(currentDevice.RDSData.PSValid)
-							stationNames[currentDevice.RDSData.PI] = currentDevice.RDSData.PSName;
-						if(currentDevice.RDSData.PI != 0 && stationNames.ContainsKey(currentDevice.RDSData.PI))
-							return stationNames[currentDevice.RDSData.PI];
-						else
-							return currentDevice.RDSData.PSName; 
+						lock(stationNames)
+						{
+							if(currentDevice.RDSData.PSValid)
+								stationNames[currentDevice.RDSData.PI] = currentDevice.RDSData.PSName;
+							if(currentDevice.RDSData.PI != 0 && stationNames.ContainsKey(currentDevice.RDSData.PI))
+								return stationNames[currentDevice.RDSData.PI];
+							else
+								return currentDevice.RDSData.PSName; 
+						}
 					}
 					else
 						return "NOT OPEN";
@@ -907,6 +920,7 @@ namespace RalneTia
 					if(afThread == null)
 					{
 						afThread = new Thread(new ThreadStart(afHandler));
+						afThread.IsBackground = true;
 						afThread.Start();
 					}
 				}

@@ -126,6 +126,8 @@ namespace ManagedHID
 		private static Dictionary<int, RadioStick> openSticks = new Dictionary<int, RadioStick>();
 		// the scratch pages by place: the sticks' own memory, kept while the process runs
 		private static Dictionary<int, byte[]> scratchPages = new Dictionary<int, byte[]>();
+		// the tuner registers by place: closing a handle does not reset the chip
+		private static Dictionary<int, ushort[]> chips = new Dictionary<int, ushort[]>();
 
 		[DllImport("libc", SetLastError = true)]
 		private static extern int mkfifo(string path, uint mode);
@@ -138,7 +140,7 @@ namespace ManagedHID
 		private FileStream stream;
 		private List<Station> stations;
 		private byte[] scratchPage;
-		private ushort[] registers = new ushort[16];
+		private ushort[] registers;
 		private object sync = new object();
 		private Thread reportThread;
 		private bool running = true;
@@ -167,8 +169,13 @@ namespace ManagedHID
 				if (openSticks.ContainsKey(index))
 					return -1;
 				if (!scratchPages.ContainsKey(index))
+				{
 					scratchPages[index] = new byte[63];
-				RadioStick stick = new RadioStick(index, stations, scratchPages[index]);
+					chips[index] = new ushort[16];
+					chips[index][0] = 0x1242;
+					chips[index][1] = 0x1053;
+				}
+				RadioStick stick = new RadioStick(index, stations, scratchPages[index], chips[index]);
 				openSticks[index] = stick;
 				return stick.handle;
 			}
@@ -228,13 +235,14 @@ namespace ManagedHID
 			return stations;
 		}
 
-		private RadioStick(int index, List<Station> stations, byte[] scratchPage)
+		private RadioStick(int index, List<Station> stations, byte[] scratchPage, ushort[] registers)
 		{
 			this.index = index;
 			this.stations = stations;
 			this.scratchPage = scratchPage;
-			registers[0] = 0x1242;
-			registers[1] = 0x1053;
+			this.registers = registers;
+			// the chip goes on receiving the station it is tuned to
+			groups = Groups(StationAt(registers[11] & 0x03FF));
 			// a FIFO opened by Mono's own file layer, so that the caller can wrap the handle in a
 			// FileStream of its own
 			string path = Path.Combine(Path.GetTempPath(), "fmradio-" + Guid.NewGuid().ToString("N"));

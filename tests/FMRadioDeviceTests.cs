@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using RalneTia;
 using Xunit;
@@ -9,23 +10,41 @@ using Xunit;
 
 /// <summary>
 /// The jobs of FMRadioDevice on the stand-in stick, as the connector calls them. Under Mono
-/// OpenRadio stops at the DirectShow graph and returns false after its HID part has run.
+/// OpenRadio stops at the DirectShow graph and returns false after its HID part has run, and
+/// releases the stick; the tests then take the stick up again with the device's own HID steps.
 /// </summary>
 public class FMRadioDeviceTests : IDisposable
 {
 	private List<FMRadioDevice> devices = new List<FMRadioDevice>();
 
 	/// <summary>
-	/// Plugs in the sticks of a band file and opens a device on the next free one.
+	/// Plugs in the sticks of a band file and opens a device on the next free one; once OpenRadio
+	/// has released it, takes that stick up again and starts the RDS thread.
 	/// </summary>
 	private FMRadioDevice Open(string band, int deviceNumber = 1)
+	{
+		FMRadioDevice device = Plug(band);
+		Assert.False(device.OpenRadio(deviceNumber));
+		BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+		if ((bool) typeof(FMRadioDevice).GetMethod("OpenFMRadioData", flags).Invoke(device, new object[] { false }))
+		{
+			Thread rds = new Thread((ThreadStart) Delegate.CreateDelegate(typeof(ThreadStart), device, "rdsProcessing"));
+			typeof(FMRadioDevice).GetField("rdsThread", flags).SetValue(device, rds);
+			rds.Start();
+		}
+		return device;
+	}
+
+	/// <summary>
+	/// Plugs in the sticks of a band file and makes a device.
+	/// </summary>
+	private FMRadioDevice Plug(string band)
 	{
 		string path = Path.Combine(Path.GetTempPath(), "fmradio-test-band.txt");
 		File.WriteAllText(path, band);
 		Environment.SetEnvironmentVariable("FMRADIO_STANDIN", path);
 		FMRadioDevice device = new FMRadioDevice();
 		devices.Add(device);
-		Assert.False(device.OpenRadio(deviceNumber));
 		return device;
 	}
 
@@ -47,6 +66,8 @@ public class FMRadioDeviceTests : IDisposable
 	[Fact]
 	public void OpenAndTune()
 	{
+		// a failed open releases the stick, so the next device finds it
+		Assert.False(Plug("95.3|40|1|||0|0||").OpenRadio(1));
 		FMRadioDevice radio = Open("95.3|40|1|||0|0||");
 		Assert.NotEqual(0.0, radio.GetCurrentFrequency());
 
