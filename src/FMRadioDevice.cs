@@ -227,10 +227,10 @@ namespace RalneTia
 
 			Guid builderClsid = Clsid.CaptureGraphBuilder2;
 			Guid builderIid = typeof(ICaptureGraphBuilder2).GUID;
-			ICaptureGraphBuilder2 bulder = (ICaptureGraphBuilder2) DsBugWO.CreateDsInstance(
+			ICaptureGraphBuilder2 builder = (ICaptureGraphBuilder2) DsBugWO.CreateDsInstance(
 				ref builderClsid, ref builderIid);
 
-			int result = bulder.SetFiltergraph((IGraphBuilder) graph);
+			int result = builder.SetFiltergraph((IGraphBuilder) graph);
 			if (result < 0) Marshal.ThrowExceptionForHR(result);
 			// create our device's IBaseFilter interface
 			IBaseFilter devBase = (IBaseFilter) Marshal.BindToMoniker(audioDevice.MonikerString);
@@ -244,7 +244,7 @@ namespace RalneTia
 			Guid category = PinCategory.Capture;
 			Guid audioType = MediaType.Audio;
 			Guid streamConfigIid = typeof(IAMStreamConfig).GUID;
-			result = bulder.FindInterface(ref category,
+			result = builder.FindInterface(ref category,
 				ref audioType, devBase,
 				ref streamConfigIid,
 				out interfaceObj);
@@ -288,7 +288,7 @@ namespace RalneTia
 			// connect the 2 together
 			category = PinCategory.Capture;
 			audioType = MediaType.Audio;
-			result = bulder.RenderStream(ref category, ref audioType,
+			result = builder.RenderStream(ref category, ref audioType,
 				devBase, null, render);
 			if (result < 0) Marshal.ThrowExceptionForHR(result);
 							
@@ -494,10 +494,10 @@ namespace RalneTia
 
                             Guid builderClsid = Clsid.CaptureGraphBuilder2;
                             Guid builderIid = typeof(ICaptureGraphBuilder2).GUID;
-                            ICaptureGraphBuilder2 bulder = (ICaptureGraphBuilder2)DsBugWO.CreateDsInstance(
+                            ICaptureGraphBuilder2 builder = (ICaptureGraphBuilder2)DsBugWO.CreateDsInstance(
                                 ref builderClsid, ref builderIid);
 
-                            int result = bulder.SetFiltergraph((IGraphBuilder)graph);
+                            int result = builder.SetFiltergraph((IGraphBuilder)graph);
                             if (result < 0) Marshal.ThrowExceptionForHR(result);
                             // create our device's IBaseFilter interface
                             IBaseFilter devBase = (IBaseFilter)Marshal.BindToMoniker(audioDevice.MonikerString);
@@ -511,7 +511,7 @@ namespace RalneTia
                             Guid category = PinCategory.Capture;
                             Guid audioType = MediaType.Audio;
                             Guid streamConfigIid = typeof(IAMStreamConfig).GUID;
-                            result = bulder.FindInterface(ref category,
+                            result = builder.FindInterface(ref category,
                                 ref audioType, devBase,
                                 ref streamConfigIid,
                                 out interfaceObj);
@@ -553,7 +553,7 @@ namespace RalneTia
                             // connect the 2 together
                             category = PinCategory.Capture;
                             audioType = MediaType.Audio;
-                            result = bulder.RenderStream(ref category, ref audioType,
+                            result = builder.RenderStream(ref category, ref audioType,
                                 devBase, null, render);
                             if (result < 0) Marshal.ThrowExceptionForHR(result);
 
