@@ -112,7 +112,7 @@ namespace RalneTia
 
 			// Clears bit 6 and sets bit 0 of the first word of report 2, then waits 500 ms for the
 			// tuner to come up before further register access.
-			tmp[0] = (ushort)((ushort)(tmp[0] & ~(1 << 6)) | 1);
+			tmp[0] = (ushort)((tmp[0] & ~(1 << 6)) | 1);
 			SetRegisterReport(0x02, tmp, 0, tmp.Length);
 			Logger.Debug("ReInit", "(" + deviceNumber + ") Enabled tuner, waiting");
 
@@ -230,7 +230,7 @@ namespace RalneTia
 			ICaptureGraphBuilder2 builder = (ICaptureGraphBuilder2) DsBugWO.CreateDsInstance(
 				ref builderClsid, ref builderIid);
 
-			int result = builder.SetFiltergraph((IGraphBuilder) graph);
+			int result = builder.SetFiltergraph(graph);
 			if (result < 0) Marshal.ThrowExceptionForHR(result);
 			// create our device's IBaseFilter interface
 			IBaseFilter devBase = (IBaseFilter) Marshal.BindToMoniker(audioDevice.MonikerString);
@@ -497,7 +497,7 @@ namespace RalneTia
                             ICaptureGraphBuilder2 builder = (ICaptureGraphBuilder2)DsBugWO.CreateDsInstance(
                                 ref builderClsid, ref builderIid);
 
-                            int result = builder.SetFiltergraph((IGraphBuilder)graph);
+                            int result = builder.SetFiltergraph(graph);
                             if (result < 0) Marshal.ThrowExceptionForHR(result);
                             // create our device's IBaseFilter interface
                             IBaseFilter devBase = (IBaseFilter)Marshal.BindToMoniker(audioDevice.MonikerString);
@@ -677,12 +677,12 @@ namespace RalneTia
 					radioData.spacing = 4;
 					radioData.deemphasis = 2;
 					radioData.monoStereo = (byte)(m_ScratchPage[19] & 0x10);
-					radioData.ignoreABFlag = ((m_ScratchPage[19] & 0x01) == 0x00 ? false : true);
+					radioData.ignoreABFlag = (m_ScratchPage[19] & 0x01) != 0x00;
 					radioData.seekThreshold = 12;
-					radioData.alwaysOnTop = ((m_ScratchPage[21] & 0x80) == 0x00 ? false : true);
-					radioData.showInTray = ((m_ScratchPage[21] & 0x40) == 0x00 ? false : true);
-					radioData.showInTitleBar = ((m_ScratchPage[21] & 0x20) == 0x00 ? false : true);
-					radioData.muteOnStartup = ((m_ScratchPage[21] & 0x10) == 0x00 ? false : true);
+					radioData.alwaysOnTop = (m_ScratchPage[21] & 0x80) != 0x00;
+					radioData.showInTray = (m_ScratchPage[21] & 0x40) != 0x00;
+					radioData.showInTitleBar = (m_ScratchPage[21] & 0x20) != 0x00;
+					radioData.muteOnStartup = (m_ScratchPage[21] & 0x10) != 0x00;
 					radioData.scanTime = (byte)(m_ScratchPage[21] & 0x0F);
 					radioData.bufferSize = 0;
 
@@ -716,27 +716,26 @@ namespace RalneTia
 
 		private double CalculateStationFrequency(ushort hexChannel)
 		{
-			double retVal = (double) 0.0;
+			double retVal = 0.0;
 
 			double bottomOfBand = 87.5;
 			double channelSpacing = 0.200;
 
-			double nHexChannel = (double) hexChannel;
 			
 			// Bit 7 of register 5 selects the band bottom and bits 4 and 5 the spacing; the value
 			// 0x0030 falls to the default and keeps 0.2 MHz.
-			bottomOfBand = ((m_Register[5] & 0x0080) != 0x0000 ? (double) 76.0 : (double) 87.5);
+			bottomOfBand = ((m_Register[5] & 0x0080) != 0x0000 ? 76.0 : 87.5);
 
 			switch (m_Register[5] & 0x0030)
 			{
 				case (0x0000):
-					channelSpacing = (double) 0.200;
+					channelSpacing = 0.200;
 					break;
 				case (0x0010):
-					channelSpacing = (double) 0.100;
+					channelSpacing = 0.100;
 					break;
 				case (0x0020):
-					channelSpacing = (double) 0.050;
+					channelSpacing = 0.050;
 					break;
 				default:
 					break;
@@ -744,7 +743,7 @@ namespace RalneTia
 
 			// Inverse of the channel formula, floored to two decimals; channel 148 with 87.5 MHz
 			// and 0.1 MHz spacing gives 87.5 + 14.8 = 102.3.
-			retVal = (Math.Floor (((bottomOfBand + (channelSpacing * nHexChannel)) + 0.0001) * 100)) / 100;
+			retVal = (Math.Floor (((bottomOfBand + (channelSpacing * hexChannel)) + 0.0001) * 100)) / 100;
 
 			return retVal;
 		}
@@ -888,7 +887,7 @@ namespace RalneTia
 							return OpenFMRadioData(true);
 						}
 
-						tmp[0] = (ushort)((ushort)(tmp[0] & ~(1 << 6)) | 1);
+						tmp[0] = (ushort)((tmp[0] & ~(1 << 6)) | 1);
 						SetRegisterReport(0x02, tmp, 0, tmp.Length);
 						Logger.Debug("FM", "(" + deviceNumber + ") Enabled tuner, waiting");
 
@@ -1198,20 +1197,20 @@ namespace RalneTia
 			ushort retVal;
 
 			double bottomOfBand = 87.5;
-			double channelSpacing = (double) 0.200;
+			double channelSpacing = 0.200;
 			
 			bottomOfBand = ((m_Register[5] & (0x0080)) != 0x0000 ? 76.0 : 87.5);
 
 			switch (m_Register[5] & 0x0030)
 			{
 				case (0x0000):
-					channelSpacing = (double) 0.200;
+					channelSpacing = 0.200;
 					break;
 				case (0x0010):
-					channelSpacing = (double) 0.100;
+					channelSpacing = 0.100;
 					break;
 				case (0x0020):
-					channelSpacing = (double) 0.050;
+					channelSpacing = 0.050;
 					break;
 				default:
 					break;
@@ -1257,7 +1256,7 @@ namespace RalneTia
 		
 						// Bit 15 of register 3 starts the tune; the low ten bits carry the channel
 						// number, so a channel above 1023 would spill into the upper bits.
-						m_Register[3] = (ushort) (m_Register[3] | ((ushort) (freqBits | (1 << 15))));
+						m_Register[3] = (ushort) (m_Register[3] | freqBits | (1 << 15));
 
 						if (SetRegisterReport(0x04, m_Register, 3, 1))
 						{
@@ -1315,7 +1314,7 @@ namespace RalneTia
 								// The stored station is read back from register 12, not taken from
 								// the request, so a seek that landed on a neighbouring channel is
 								// recorded as what was actually tuned.
-								radioData.currentStation = (double) (CalculateStationFrequency((ushort) (m_Register[11] & 0x03FF)));
+								radioData.currentStation = CalculateStationFrequency((ushort) (m_Register[11] & 0x03FF));
 								if (persist)
 									SetRadioData(radioData);
 							}
@@ -1367,7 +1366,7 @@ namespace RalneTia
 			get
 			{
 				// Bit 12 of register 10 clear counts as tuned.
-				return ((m_Register[10] & (0x1000)) == 0x0000 ? true : false);
+				return (m_Register[10] & 0x1000) == 0x0000;
 			}
 		}
 
@@ -1437,7 +1436,7 @@ namespace RalneTia
 
 							GetRegisterReport(0x0C, m_Register, 11, 1);
 							m_RDS.InitRDS();
-							radioData.currentStation = (double) (CalculateStationFrequency((ushort) (m_Register[11] & 0x03FF)));
+							radioData.currentStation = CalculateStationFrequency((ushort) (m_Register[11] & 0x03FF));
 							if (persist)
 								SetRadioData(radioData);
 						}
@@ -1468,7 +1467,7 @@ namespace RalneTia
 			{
 				// Bytes past the 22 used ones are sent as 0xFF, and the used ones are cleared so
 				// the ORs below start from zero.
-				for (int i = 0; i < 63; i++)
+				for (int i = 0; i < m_ScratchPage.Length; i++)
 					m_ScratchPage[i] = 0xFF;
 	
 				for (int i = 0; i < 22; i++)	
@@ -1616,9 +1615,9 @@ namespace RalneTia
 				}
 				else
 				{
-					rdsData.CurrentStation = (double) (CalculateStationFrequency((ushort) (m_Register[11] & 0x03FF)));
+					rdsData.CurrentStation = CalculateStationFrequency((ushort) (m_Register[11] & 0x03FF));
 					rdsData.SignalStrength = (byte) (m_Register[10] & 0xFF);
-					rdsData.Stereo = (((m_Register[10] & (0x0100)) >> 8) == 0 ? false : true);
+					rdsData.Stereo = (m_Register[10] & 0x0100) != 0;
 				}
 				if (UpdateRDS())
 				{
