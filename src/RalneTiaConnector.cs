@@ -112,9 +112,8 @@ namespace RalneTia
 					AF = true;
 					foreach(FMRadioDevice r in radios)
 					{
-						frd=r;
 						// a background thread, so the endless scan ends with the program
-						new Thread(new ParameterizedThreadStart(BackgroundScanner)) { IsBackground = true }.Start(frd);
+						new Thread(new ParameterizedThreadStart(BackgroundScanner)) { IsBackground = true }.Start(r);
 					}
 				}
 				else
@@ -388,9 +387,8 @@ namespace RalneTia
 									Logger.Debug("AF","Choosing global list: "+frequencies.Count);
 								}
 
-								foreach(double fr in frequencies)
+								foreach(double f in frequencies)
 								{
-									double f = (double)fr;
 									if(freq == f)
 										continue;
 									Logger.Debug("AF","Checking freq "+f);
@@ -466,9 +464,8 @@ namespace RalneTia
 								FMRadioDevice fmrd=null;
 								// the scanners add to the list meanwhile
 								lock(stationList)
-								foreach(FMRadioDevice rad in stationList[pi].Keys)
+								foreach(FMRadioDevice r in stationList[pi].Keys)
 								{
-									FMRadioDevice r = rad as FMRadioDevice;
 									foreach(stations s in stationList[pi][r])
 									{
 										if(s.Strength > strength)
@@ -502,9 +499,8 @@ namespace RalneTia
 									FMRadioDevice fmrd=null;
 									// the scanners add to the map meanwhile
 									lock(freqList)
-									foreach(FMRadioDevice rad in freqList[freq].Keys)
+									foreach(FMRadioDevice r in freqList[freq].Keys)
 									{
-										FMRadioDevice r = rad as FMRadioDevice;
 										if(freqList[freq][r].Strength > strength)
 										{
 											strength = freqList[freq][r].Strength;
